@@ -18,6 +18,9 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(MapMemory.MapMemoryMod), "Map Memory", "1.0.0")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace MapMemory;
 
 public sealed partial class MapMemoryMod : MelonMod

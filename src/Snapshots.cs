@@ -98,3 +98,52 @@ internal sealed record Body(string Path, Pose Pose, Vector Velocity, Vector Spin
 }
 
 #endregion
+
+#region SceneProp
+
+/// <summary>
+/// A change to an object the scene already had, in one of three forms: a changed body (State), a
+/// changed scene pool (Pose and Scale), or an object that is gone (Removed).
+/// </summary>
+internal sealed record SceneProp(string Address, Body? State, bool Active, bool Removed, Pose? Pose, Vector? Scale);
+
+#endregion
+
+#region SpawnedProp
+
+/// <summary>
+/// A prop the player spawned. Id is its place in the save, which link endpoints refer to, and each
+/// body is stored by its path relative to the root.
+/// </summary>
+internal sealed record SpawnedProp(int Id, string Barcode, Pose Pose, Vector Scale, List<Body> Bodies);
+
+#endregion
+
+#region Link
+
+/// <summary>
+/// A constraint made with the Constrainer, kept as the tool's inputs so that the tool can make it
+/// again.
+/// </summary>
+internal sealed record Link(
+    Endpoint First,
+    Endpoint Second,
+    int Mode,
+    Vector Point1,
+    Vector Point2,
+    Vector Normal1,
+    Vector Normal2,
+    Pose CreationPose1,
+    Pose CreationPose2);
+
+#endregion
+
+#region Endpoint
+
+/// <summary>
+/// One end of a link: a scene address when SpawnId is null, else a path relative to that spawned
+/// prop's root.
+/// </summary>
+internal sealed record Endpoint(int? SpawnId, string Address);
+
+#endregion
