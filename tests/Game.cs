@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
@@ -23,6 +24,7 @@ internal static class Game
     public static SaveStore Store { get; } = new(Path.Combine("UserData", "MapMemory"));
     public static Page Menu => (Page)Page.Root.Elements.Single(element => element.ElementName == "Map Memory");
     public static string Status => Menu.Elements[0].ElementName;
+    public static List<Element> Saves => ((Page)Menu.Elements[^1]).Elements;
 
     /// <summary>Loads a level, with its title the same as its barcode, and waits until the mod is done with it.</summary>
     public static void Load(string barcode, params string[] objects)
