@@ -21,9 +21,8 @@ namespace UnityEngine
 
         public int GetInstanceID() => _id;
 
-        public static void Destroy(Object target)
+        public static void Destroy(GameObject gameObject)
         {
-            var gameObject = (GameObject)target;
             foreach (Transform part in gameObject.GetComponentsInChildren<Transform>(true)) part.gameObject.Destroyed = true;
             Doomed.Add(gameObject.transform);
         }
