@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;
@@ -70,7 +69,7 @@ for (string? line; (line = Console.ReadLine()?.Trim()) is not null && line != "q
                 Console.WriteLine($"Waited {word[1]} s");
                 break;
             case "fusion" when fusion:
-                (NetworkInfo.HasServer, NetworkInfo.IsHost) = word[1] switch { "host" => (true, true), "join" => (true, false), "leave" => (false, false) };
+                (NetworkInfo.HasServer, NetworkInfo.IsHost) = word[1] switch { "host" => (true, true), "join" => (true, false), "leave" => (false, false), _ => throw new InvalidOperationException("fusion takes host, join or leave") };
                 Console.WriteLine($"Fusion: {word[1]}");
                 break;
             case "list":
@@ -83,7 +82,7 @@ for (string? line; (line = Console.ReadLine()?.Trim()) is not null && line != "q
                 break;
         }
     }
-    catch (Exception error) when (error is FormatException or IndexOutOfRangeException or ArgumentException or InvalidOperationException or InvalidCastException or SwitchExpressionException or KeyNotFoundException)
+    catch (Exception error) when (error is FormatException or IndexOutOfRangeException or ArgumentException or InvalidOperationException or InvalidCastException or KeyNotFoundException)
     {
         Console.WriteLine("Can't: " + error.Message);
     }

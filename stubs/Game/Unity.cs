@@ -105,8 +105,8 @@ namespace UnityEngine
     {
         internal readonly List<Transform> Children = new();
         private Transform? _parent;
-        public Vector3 localPosition;
-        public Quaternion localRotation = Quaternion.identity;
+        private Vector3 localPosition;
+        private Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = new(1, 1, 1);
 
         internal List<Transform> Siblings => _parent?.Children ?? gameObject.scene.Roots;

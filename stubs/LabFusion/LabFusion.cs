@@ -135,13 +135,11 @@ namespace LabFusion.Marrow.Messages
 
     public sealed class ConstraintCreateData
     {
-        public byte SmallId;
-        public ushort ConstrainerId;
         public ConstrainerPointPair Points = null!;
         public SerializedTransform? Tracker1Transform, Tracker2Transform;
         public ushort Point1Id, Point2Id;
 
         public static ConstraintCreateData Create(byte smallId, ushort constrainerId, ConstrainerPointPair points) =>
-            new() { SmallId = smallId, ConstrainerId = constrainerId, Points = points };
+            new() { Points = points };
     }
 }
