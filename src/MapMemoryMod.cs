@@ -270,9 +270,10 @@ public sealed partial class MapMemoryMod : MelonMod
             // which shows as a changed pool ID.
             if (!original.Body || (original.Pool != null && (original.Pool.IsInPool || original.Pool.ID != original.PoolId)))
             {
-                // Bodies under a scene pool are skipped here because the scene pool loop below
-                // already records the whole pool as removed.
-                if (!original.Pool || !_scenePools.ContainsKey(original.Pool!.GetInstanceID()))
+                // Bodies under a returned or reused scene pool are skipped here because the scene pool
+                // loop below already records the whole pool as removed.
+                if (!original.Pool || !_scenePools.ContainsKey(original.Pool!.GetInstanceID()) ||
+                    (!original.Pool.IsInPool && original.Pool.ID == original.PoolId))
                     props.Add(new(original.Address, null, false, true, null, null));
                 continue;
             }
