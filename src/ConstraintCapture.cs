@@ -24,7 +24,7 @@ internal static class ConstraintCapture
     private sealed record Creation(
         Transform First, Transform Second, int Mode,
         Vector Point1, Vector Point2, Vector Normal1, Vector Normal2,
-        Pose Pose1, Pose Pose2, System.Collections.Generic.HashSet<int> Prior);
+        Pose Pose1, Pose Pose2, HashSet<int> Prior);
 
     [HarmonyPrefix]
     private static void Prefix(Constrainer __instance, out Creation __state)
@@ -39,9 +39,6 @@ internal static class ConstraintCapture
         // recorded.
         if (!go1 || !go2 || go1 == go2) return;
 
-        var first = go1.transform;
-        var second = go2.transform;
-        var mode = __instance.mode;
         // These are read before the tool runs, so the record holds the inputs the press used.
         var point1 = Vector.Capture(__instance._point1);
         var point2 = Vector.Capture(__instance._point2);
@@ -56,7 +53,7 @@ internal static class ConstraintCapture
                        .Select(t => t.GetInstanceID())
                        .ToHashSet();
 
-        __state = new Creation(first, second, (int)mode, point1, point2, normal1, normal2, pose1, pose2, prior);
+        __state = new Creation(go1.transform, go2.transform, (int)__instance.mode, point1, point2, normal1, normal2, pose1, pose2, prior);
     }
 
     /// <summary>
