@@ -60,7 +60,7 @@ internal static class FusionBridge
             Spawnable = crate,
             Position = pose.Position.Value,
             Rotation = pose.Rotation.Value,
-            SpawnSource = LabFusion.Entities.EntitySource.Mod,
+            SpawnSource = EntitySource.Mod,
             SpawnCallback = info => done(info.Spawned),
         };
         NetworkAssetSpawner.Spawn(request);
